@@ -1,0 +1,140 @@
+using System;
+using System.Runtime.InteropServices;
+namespace melvimex.DVDWriter { 
+    /// <summary>
+    /// Base for every failure this engine raises; IsCancelled defaults to false and only the
+    /// authoring-engine subclass sets it.
+    /// </summary>
+    public class DVDWriterException : Exception { 
+        public DVDWriterException(string msg) : base(msg) { 
+        }
+        private bool aek;
+        public bool IsCancelled {
+            // Marshalled as a one-byte boolean so the property keeps a single-byte bool across the
+            // managed/native boundary.
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { 
+                var r = aek;
+                return r;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set { 
+                aek = value;
+            }
+        }
+    }
+    public class AuthorScriptException : DVDWriterException { 
+        /// <summary>
+        /// Error code 33 marks the failure as a cancellation and 25 as a capacity failure; any
+        /// other code leaves both flags false. The message text comes from Module1.se for the code
+        /// and project.
+        /// </summary>
+        public unsafe AuthorScriptException(int error, global::AS_Project* project)
+            : base(Module1.se(error, project)) { 
+            byte c, e;
+            if (33 == error) { 
+                e = 1;
+            } else { 
+                e = 0;
+            }
+            IsCancelled = e != 0;
+            if (25 == error) { 
+                c = 1;
+            } else { 
+                c = 0;
+            }
+            IsCapacityError = c != 0;
+        }
+        /// <summary>
+        /// Same code mapping as the project overload, with the message built from the device
+        /// instead.
+        /// </summary>
+        public unsafe AuthorScriptException(int error, global::AS_Device* device)
+            : base(Module1.se(error, device)) {
+            byte c, e;
+            if (33 == error) { 
+                e = 1;
+            } else { 
+                e = 0;
+            }
+            IsCancelled = e != 0;
+            if (25 == error) { 
+                c = 1;
+            } else { 
+                c = 0;
+            }
+            IsCapacityError = c != 0;
+        }
+        /// <summary>
+        /// Same code mapping, for errors with no project or device to describe.
+        /// </summary>
+        public AuthorScriptException(int error) :
+            base(Module1.se(error)) {
+            byte c, e;
+            if (33 == error) {
+                e = 1;
+            } else {
+                e = 0;
+            }
+            IsCancelled = e != 0;
+            if (25 == error) {
+                c = 1;
+            } else {
+                c = 0;
+            }
+            IsCapacityError = c != 0;
+        }
+        private bool ael;
+        /// <summary>
+        /// Never set by any constructor here, so it stays false unless assigned elsewhere in the
+        /// assembly.
+        /// </summary>
+        internal bool IsHardwareError { 
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { 
+                var r = ael;
+                return r;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set { 
+                ael = value;
+            }
+        }
+        private bool aem;
+        internal bool IsCapacityError { 
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { 
+                var r = aem;
+                return r;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set { 
+                aem = value;
+            }
+        }
+    }
+    /// <summary>
+    /// Base for media and drive-state faults; the lock property maps any subclass not listed there
+    /// to the generic error code.
+    /// </summary>
+    public class DeviceError : DVDWriterException { 
+        public DeviceError(string msg) : base(msg) { 
+        }
+    }
+    public sealed class MediaWriteProtected : DeviceError { 
+        public MediaWriteProtected() : base("Media write protected") { 
+        }
+    }
+    public sealed class MediaIncompatible : DeviceError { 
+        public MediaIncompatible() :base("Media not compatible") { 
+        }
+    }
+    public sealed class MediaNotPresent : DeviceError { 
+        public MediaNotPresent() :base("MediaNotPresent") { 
+        }
+    }
+    public sealed class TrayOpen : DeviceError { 
+        public TrayOpen() : base("TrayOpen") { 
+        }
+    }
+}

@@ -1,0 +1,461 @@
+using System.Runtime.InteropServices;
+
+namespace melvimex.DVDWriter
+{
+	/// <summary>
+	/// Holds a native device handle for as long as the drive stays locked. Disposing it releases
+	/// the handle.
+	/// </summary>
+	public sealed class DriveLock : System.IDisposable {
+
+		private unsafe Device* device;
+
+		/// <summary>
+		/// The pointer remains owned by this lock. It becomes null once the lock is disposed, so
+		/// callers must not keep it past Dispose.
+		/// </summary>
+		internal unsafe Device* getDevice() {
+			Device* device = this.device;
+			return device;
+		}
+
+		/// <summary>
+		/// The device is released only on the disposing path. A false argument does nothing here.
+		/// </summary>
+		protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+			if (disposing) {
+				this.releaseDevice();
+			}
+		}
+
+		/// <summary>
+		/// The pointer is set to null after deletion, so a second Dispose never deletes the same
+		/// device twice.
+		/// </summary>
+		private unsafe void releaseDevice() {
+			Device* device = this.device;
+			if (device != null) {
+				global::melvimex.DVDWriter.DvdWriter.deleteDevice(device, 1u);
+			}
+			this.device = null;
+		}
+
+		public void Dispose() {
+			this.Dispose(true);
+			System.GC.SuppressFinalize(this);
+		}
+
+	}
+
+	/// <summary>
+	/// Wraps a native authoring resource and forwards its progress and text messages to the managed
+	/// events.
+	/// </summary>
+	public sealed class Writer : System.IDisposable {
+
+		private bool eject;
+
+		private bool skipMenuOnFirstPlay;
+
+		private RepeatMode repeatMode;
+
+		private string volumeLabel;
+
+		public event System.Action<double> Progress;
+
+		public event System.Action<string> Message;
+
+		private unsafe WriterResource* resource;
+
+		public bool Eject {
+			[return: MarshalAs(UnmanagedType.U1)]
+			get {
+				bool eject = this.eject;
+				return eject;
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			set {
+				this.eject = value;
+			}
+		}
+
+		public bool SkipMenuOnFirstPlay {
+			[return: MarshalAs(UnmanagedType.U1)]
+			get {
+				bool skipMenuOnFirstPlay = this.skipMenuOnFirstPlay;
+				return skipMenuOnFirstPlay;
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			set {
+				this.skipMenuOnFirstPlay = value;
+			}
+		}
+
+		public RepeatMode RepeatMode {
+			get {
+				RepeatMode repeatMode = this.repeatMode;
+				return repeatMode;
+			}
+			set {
+				this.repeatMode = value;
+			}
+		}
+
+		public string VolumeLabel {
+			get {
+				string volumeLabel = this.volumeLabel;
+				return volumeLabel;
+			}
+			set {
+				this.volumeLabel = value;
+			}
+		}
+
+		/// <summary>
+		/// Both paths end in releaseResource, so the native resource is freed whether or not the
+		/// call is disposing.
+		/// </summary>
+		protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+			if (disposing) {
+				this.cleanup();
+			}
+			else {
+				this.releaseResource();
+			}
+		}
+
+		public void Dispose() {
+			this.Dispose(true);
+			System.GC.SuppressFinalize(this);
+		}
+
+		/// <summary>
+		/// The pointer is set to null after deletion, which makes repeated calls no-ops.
+		/// </summary>
+		private unsafe void releaseResource() {
+			WriterResource* resource = this.resource;
+			if (resource != null) {
+				global::melvimex.DVDWriter.DvdWriter.deleteResource(resource, 1u);
+			}
+			this.resource = null;
+		}
+
+		/// <summary>
+		/// The delegate is copied to a local first. A handler removed between the null check and
+		/// the call then cannot cause a null invocation.
+		/// </summary>
+		protected void raise_Progress(double value0) {
+			System.Action<double> progress = this.Progress;
+			if (progress != null) {
+				progress(value0);
+			}
+		}
+
+		protected void raise_Message(string value0) {
+			System.Action<string> message = this.Message;
+			if (message != null) {
+				message(value0);
+			}
+		}
+
+		private void cleanup() {
+			this.releaseResource();
+		}
+
+		private void onProgress(double progress) {
+			this.raise_Progress(progress);
+		}
+
+		private void onMessage(string message) {
+			this.raise_Message(message);
+		}
+
+		/// <summary>
+		/// This is a value type. A Button read through a property is a copy, so to change its
+		/// Bounds you must assign the whole Button back.
+		/// </summary>
+		public struct Button {
+
+			private System.Drawing.Rectangle bounds;
+
+			private int overlayColorIndex;
+
+			public System.Drawing.Rectangle Bounds {
+				get {
+					System.Drawing.Rectangle bounds = this.bounds;
+					return bounds;
+				}
+				set {
+					this.bounds = value;
+				}
+			}
+
+			public int OverlayColorIndex {
+				get {
+					int overlayColorIndex = this.overlayColorIndex;
+					return overlayColorIndex;
+				}
+				set {
+					this.overlayColorIndex = value;
+				}
+			}
+
+		}
+
+		/// <summary>
+		/// Pairs a menu button with the index of the movie it links to.
+		/// </summary>
+		public struct ChapterButton {
+
+			private Button buttonValue;
+
+			private int movieIndexValue;
+
+			public Button button {
+				get {
+					Button button = this.buttonValue;
+					return button;
+				}
+				set {
+					this.buttonValue = value;
+				}
+			}
+			public int movieIndex {
+				get {
+					int movieIndex = this.movieIndexValue;
+					return movieIndex;
+				}
+				set {
+					this.movieIndexValue = value;
+				}
+			}
+			
+		}
+
+		public class Overlay {
+
+			private string imageFile;
+
+			private Overlay.ColorSet[] colors;
+
+			public Overlay() {
+			}
+
+			public string ImageFile {
+				get {
+					string imageFile = this.imageFile;
+					return imageFile;
+				}
+				set {
+					this.imageFile = value;
+				}
+			}
+
+			public Overlay.ColorSet[] Colors {
+				get {
+					Overlay.ColorSet[] colors = this.colors;
+					return colors;
+				}
+				set {
+					this.colors = value;
+				}
+			}
+
+			/// <summary>
+			/// One set of three colors for an overlay.
+			/// </summary>
+			public struct ColorSet {
+
+				private System.Drawing.Color color1;
+
+				private System.Drawing.Color color2;
+
+				private System.Drawing.Color color3;
+
+				public System.Drawing.Color Color1 {
+					get {
+						System.Drawing.Color color1 = this.color1;
+						return color1;
+					}
+					set {
+						this.color1 = value;
+					}
+				}
+
+				public System.Drawing.Color Color2 {
+					get {
+						System.Drawing.Color color2 = this.color2;
+						return color2;
+					}
+					set {
+						this.color2 = value;
+					}
+				}
+
+				public System.Drawing.Color Color3 {
+					get {
+						System.Drawing.Color color3 = this.color3;
+						return color3;
+					}
+					set {
+						this.color3 = value;
+					}
+				}
+
+			}
+
+		}
+
+		public class TopMenuData {
+
+			private string backgroundMovie;
+
+			private Overlay overlay;
+
+			private Button playButton;
+
+			private Button chapterButton;
+
+			public TopMenuData() {
+			}
+
+			public string BackgroundMovie {
+				get {
+					string backgroundMovie = this.backgroundMovie;
+					return backgroundMovie;
+				}
+				set {
+					this.backgroundMovie = value;
+				}
+			}
+
+			public Overlay Overlay {
+				get {
+					Overlay overlay = this.overlay;
+					return overlay;
+				}
+				set {
+					this.overlay = value;
+				}
+			}
+
+			public Button PlayButton {
+				get {
+					Button playButton = this.playButton;
+					return playButton;
+				}
+				set {
+					this.playButton = value;
+				}
+			}
+
+			public Button ChapterButton {
+				get {
+					Button chapterButton = this.chapterButton;
+					return chapterButton;
+				}
+				set {
+					this.chapterButton = value;
+				}
+			}
+
+		}
+
+		/// <summary>
+		/// FirstButton is null when the template defines no First button. When menus come from
+		/// CreatorProxy.createMenuData, Overlay is one instance shared by every chapter menu.
+		/// </summary>
+		public class ChapterMenuData {
+
+			private string backgroundMovie;
+
+			private Overlay overlay;
+
+			private System.Collections.Generic.List<ChapterButton> chapterButtons;
+
+			private Button topButton;
+
+			private Button prevButton;
+
+			private Button nextButton;
+
+			private System.Nullable<Button> firstButton;
+
+			public ChapterMenuData() {
+			}
+
+			public string BackgroundMovie {
+				get {
+					string backgroundMovie = this.backgroundMovie;
+					return backgroundMovie;
+				}
+				set {
+					this.backgroundMovie = value;
+				}
+			}
+
+			public Overlay Overlay {
+				get {
+					Overlay overlay = this.overlay;
+					return overlay;
+				}
+				set {
+					this.overlay = value;
+				}
+			}
+
+			public System.Collections.Generic.List<ChapterButton> ChapterButtons {
+				get {
+					System.Collections.Generic.List<ChapterButton> chapterButtons = this.chapterButtons;
+					return chapterButtons;
+				}
+				set {
+					this.chapterButtons = value;
+				}
+			}
+
+			public Button TopButton {
+				get {
+					Button topButton = this.topButton;
+					return topButton;
+				}
+				set {
+					this.topButton = value;
+				}
+			}
+
+			public Button PrevButton {
+				get {
+					Button prevButton = this.prevButton;
+					return prevButton;
+				}
+				set {
+					this.prevButton = value;
+				}
+			}
+
+			public Button NextButton {
+				get {
+					Button nextButton = this.nextButton;
+					return nextButton;
+				}
+				set {
+					this.nextButton = value;
+				}
+			}
+
+			public System.Nullable<Button> FirstButton {
+				get {
+					System.Nullable<Button> firstButton = this.firstButton;
+					return firstButton;
+				}
+				set {
+					this.firstButton = value;
+				}
+			}
+			
+		}
+
+	}
+
+}
