@@ -11,6 +11,10 @@ namespace melvimex.DVDWriter {
 
 		private readonly DriveLock @lock;
 
+		internal DriveLockProxy(Drive drive) {
+			this.@lock = new DriveLock(drive);
+		}
+
 		internal DriveLock Lock {
 			get {
 				DriveLock lock_ = this.@lock;
@@ -64,6 +68,10 @@ namespace melvimex.DVDWriter {
 
 		private readonly TempFileManager tempFiles;
 
+		public CreatorProxy() {
+			this.tempFiles = new TempFileManager();
+		}
+
 		public string VolumeLabel {
 			get {
 				string volumeLabel = this.volumeLabel;
@@ -95,6 +103,16 @@ namespace melvimex.DVDWriter {
 			[param: MarshalAs(UnmanagedType.U1)]
 			set {
 				this.skipMenuOnFirstPlay = value;
+			}
+		}
+
+		public melvimex.DiscCreator.RepeatMode RepeatMode {
+			get {
+				melvimex.DiscCreator.RepeatMode repeatMode = this.repeatMode;
+				return repeatMode;
+			}
+			set {
+				this.repeatMode = value;
 			}
 		}
 
@@ -197,8 +215,21 @@ namespace melvimex.DVDWriter {
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool addMovie(IEnumerable<string> streams) {
-			bool flag = false;
-			return flag;
+			try {
+				if (this.writer == null) {
+					this.writer = new Writer(this.IsNtsc ? VideoType.NTSC : VideoType.PAL);
+					this.writer.VolumeLabel = this.VolumeLabel;
+					this.writer.Eject = this.Eject;
+					this.writer.SkipMenuOnFirstPlay = this.SkipMenuOnFirstPlay;
+					this.writer.RepeatMode = (global::melvimex.DVDWriter.RepeatMode)this.RepeatMode;
+					this.writer.IsCancelled = this.askCancelled;
+					this.writer.Progress += this.onProgress;
+					this.writer.Message += this.onMessage;
+				}
+				return this.writer.addMovie(streams);
+			} catch (AuthorScriptException exception) {
+				throw global::melvimex.DVDWriter.DvdWriter.convertException(exception);
+			}
 		}
 
 		/// <summary>
@@ -246,6 +277,10 @@ namespace melvimex.DVDWriter {
 			if (this.OnProgress != null) {
 				this.OnProgress(progress);
 			}
+		}
+
+		private bool askCancelled() {
+			return this.IsCancelled != null && this.IsCancelled();
 		}
 
 		/// <summary>
@@ -306,6 +341,33 @@ namespace melvimex.DVDWriter {
 		public void Dispose() {
 			this.Dispose(true);
 			GC.SuppressFinalize(this);
+		}
+	}
+
+	/// <summary>
+	/// Hands out temporary file paths, a new one at each call, and deletes them all when disposed.
+	/// </summary>
+	internal sealed class TempFileManager : IDisposable {
+
+		private readonly List<string> files = new List<string>();
+
+		internal string register_(string name) {
+			string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + "_" + name);
+			this.files.Add(file);
+			return file;
+		}
+
+		void IDisposable.Dispose() {
+			foreach (string file in this.files) {
+				System.IO.File.Delete(file);
+			}
+			this.files.Clear();
+		}
+	}
+
+	internal static class Debug {
+		internal static void DebugAssert(bool condition) {
+			System.Diagnostics.Debug.Assert(condition);
 		}
 	}
 

@@ -3,12 +3,59 @@ using System.Runtime.InteropServices;
 namespace melvimex.DVDWriter
 {
 	/// <summary>
+	/// Native memory holding an open engine device.
+	/// </summary>
+	internal struct Device {
+		internal unsafe AS_Device* handle;
+	}
+
+	/// <summary>
+	/// Native memory holding the engine project and the handle of the Writer that the project's
+	/// progress and message callbacks are routed to.
+	/// </summary>
+	internal struct WriterResource {
+		internal unsafe AS_Project* project;
+		internal System.IntPtr writer;
+	}
+
+	/// <summary>
 	/// Holds a native device handle for as long as the drive stays locked. Disposing it releases
 	/// the handle.
 	/// </summary>
 	public sealed class DriveLock : System.IDisposable {
 
 		private unsafe Device* device;
+
+		/// <summary>
+		/// Opens the drive and checks its disc; the device is closed again before a fault is thrown.
+		/// </summary>
+		internal unsafe DriveLock(Drive drive) {
+			AS_Device* handle;
+			int error = Module1.AS_OpenDevice(drive.name, &handle);
+			if (error != 0) {
+				throw new DeviceError(Module1.se(error));
+			}
+			this.device = (Device*)Marshal.AllocHGlobal(sizeof(Device));
+			this.device->handle = handle;
+			Module1.MediaState state;
+			error = Module1.AS_GetMediaState(handle, out state);
+			DeviceError fault = null;
+			if (error != 0) {
+				fault = new DeviceError(Module1.se(error, handle));
+			} else if (state == Module1.MediaState.TrayOpen) {
+				fault = new TrayOpen();
+			} else if (state == Module1.MediaState.NotPresent) {
+				fault = new MediaNotPresent();
+			} else if (state == Module1.MediaState.WriteProtected) {
+				fault = new MediaWriteProtected();
+			} else if (state == Module1.MediaState.Incompatible) {
+				fault = new MediaIncompatible();
+			}
+			if (fault != null) {
+				this.releaseDevice();
+				throw fault;
+			}
+		}
 
 		/// <summary>
 		/// The pointer remains owned by this lock. It becomes null once the lock is disposed, so
@@ -66,6 +113,36 @@ namespace melvimex.DVDWriter
 		public event System.Action<string> Message;
 
 		private unsafe WriterResource* resource;
+
+		private System.Func<bool> isCancelled;
+
+		private static readonly Module1.AS_ProgressCallback progressCallback = onEngineProgress;
+
+		private static readonly Module1.AS_MessageCallback messageCallback = onEngineMessage;
+
+		public unsafe Writer(VideoType videoType) {
+			this.resource = (WriterResource*)Marshal.AllocHGlobal(sizeof(WriterResource));
+			this.resource->project = null;
+			this.resource->writer = GCHandle.ToIntPtr(GCHandle.Alloc(this));
+			int error = Module1.AS_CreateProject(videoType, progressCallback, messageCallback, this.resource->writer, &this.resource->project);
+			if (error != 0) {
+				this.releaseResource();
+				throw new AuthorScriptException(error);
+			}
+		}
+
+		/// <summary>
+		/// Asked at each step of write; true makes the engine stop with code 33.
+		/// </summary>
+		public System.Func<bool> IsCancelled {
+			get {
+				System.Func<bool> isCancelled = this.isCancelled;
+				return isCancelled;
+			}
+			set {
+				this.isCancelled = value;
+			}
+		}
 
 		public bool Eject {
 			[return: MarshalAs(UnmanagedType.U1)]
@@ -168,6 +245,87 @@ namespace melvimex.DVDWriter
 
 		private void onMessage(string message) {
 			this.raise_Message(message);
+		}
+
+		private static int onEngineProgress(double progress, System.IntPtr user) {
+			Writer writer = (Writer)GCHandle.FromIntPtr(user).Target;
+			writer.onProgress(progress);
+			System.Func<bool> isCancelled = writer.IsCancelled;
+			return isCancelled != null && isCancelled() ? 1 : 0;
+		}
+
+		private static void onEngineMessage(string message, System.IntPtr user) {
+			((Writer)GCHandle.FromIntPtr(user).Target).onMessage(message);
+		}
+
+		private unsafe void check(int error) {
+			if (error != 0) {
+				throw new AuthorScriptException(error, this.resource->project);
+			}
+		}
+
+		/// <summary>
+		/// Adds one title made of the stream files; false when the engine refuses them.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool addMovie(System.Collections.Generic.IEnumerable<string> streams) {
+			string[] files = System.Linq.Enumerable.ToArray(streams);
+			int accepted;
+			this.check(Module1.AS_AddTitle(this.resource->project, files, files.Length, out accepted));
+			return accepted != 0;
+		}
+
+		/// <summary>
+		/// Menu 0 is the top menu and menu 1 + i the chapter menu i. Play plays the first title and
+		/// Chapter opens the first chapter menu; Prev and Next wrap round the chapter menus.
+		/// </summary>
+		public void buildMenu(TopMenuData top, System.Collections.Generic.List<ChapterMenuData> chapters) {
+			this.addMenu(top.BackgroundMovie, top.Overlay);
+			this.addButton(0, top.PlayButton, false, 0);
+			this.addButton(0, top.ChapterButton, true, 1);
+			int count = chapters.Count;
+			for (int i = 0; i < count; i++) {
+				ChapterMenuData chapter = chapters[i];
+				int menu = i + 1;
+				this.addMenu(chapter.BackgroundMovie, chapter.Overlay);
+				foreach (ChapterButton chapterButton in chapter.ChapterButtons) {
+					this.addButton(menu, chapterButton.button, false, chapterButton.movieIndex);
+				}
+				this.addButton(menu, chapter.TopButton, true, 0);
+				this.addButton(menu, chapter.PrevButton, true, 1 + (i + count - 1) % count);
+				this.addButton(menu, chapter.NextButton, true, 1 + (i + 1) % count);
+				if (chapter.FirstButton.HasValue) {
+					this.addButton(menu, chapter.FirstButton.Value, true, 1);
+				}
+			}
+		}
+
+		private unsafe void addMenu(string backgroundMovie, Overlay overlay) {
+			System.Collections.Generic.List<uint> colors = new System.Collections.Generic.List<uint>();
+			string imageFile = null;
+			if (overlay != null) {
+				imageFile = overlay.ImageFile;
+				foreach (Overlay.ColorSet colorSet in overlay.Colors) {
+					colors.Add((uint)colorSet.Color1.ToArgb());
+					colors.Add((uint)colorSet.Color2.ToArgb());
+					colors.Add((uint)colorSet.Color3.ToArgb());
+				}
+			}
+			this.check(Module1.AS_AddMenu(this.resource->project, backgroundMovie, imageFile, colors.ToArray(), colors.Count));
+		}
+
+		private unsafe void addButton(int menu, Button button, bool targetIsMenu, int target) {
+			System.Drawing.Rectangle bounds = button.Bounds;
+			this.check(Module1.AS_AddButton(this.resource->project, menu, bounds.X, bounds.Y, bounds.Width, bounds.Height,
+				button.OverlayColorIndex, targetIsMenu, target));
+		}
+
+		public unsafe void setupLinks() {
+			this.check(Module1.AS_SetLinks(this.resource->project, this.SkipMenuOnFirstPlay, this.RepeatMode));
+		}
+
+		public unsafe void write(DriveLock driveLock) {
+			this.check(Module1.AS_Write(this.resource->project, driveLock.getDevice()->handle, this.VolumeLabel, this.Eject));
 		}
 
 		/// <summary>
