@@ -89,6 +89,13 @@ static int list_drives(struct dirent ***names) {
 	return count < 0 ? -1 : kept;
 }
 
+static void free_drives(struct dirent **names, int count) {
+	for (int i = 0; i < count; i++)
+		free(names[i]);
+	if (count >= 0)
+		free(names);
+}
+
 static int drive_path(const char *drive, char *path, size_t size) {
 	const char *root = getenv("AUTHORSCRIPT_DRIVES");
 	if (!root || !drive || !*drive || strchr(drive, '/'))
@@ -118,10 +125,7 @@ static void read_media(const char *path, char *state, unsigned long long *capaci
 int AS_GetDriveCount(void) {
 	struct dirent **names;
 	int count = list_drives(&names);
-	for (int i = 0; i < count; i++)
-		free(names[i]);
-	if (count >= 0)
-		free(names);
+	free_drives(names, count);
 	return count < 0 ? 0 : count;
 }
 
@@ -136,10 +140,7 @@ int AS_GetDriveInfo(int index, char *name, char *product, int size) {
 		read_media(path, state, &capacity, text);
 		snprintf(product, size, "%s", text);
 	}
-	for (int i = 0; i < count; i++)
-		free(names[i]);
-	if (count >= 0)
-		free(names);
+	free_drives(names, count);
 	return error;
 }
 
