@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
 
@@ -238,7 +239,7 @@ namespace melvimex.DVDWriter {
 		/// </summary>
 		public void buildMenu(IMenuData data) {
 			try {
-				Debug.DebugAssert(this.writer != null);
+				Debug.Assert(this.writer != null);
 				MenuDataProxy proxy = (MenuDataProxy)data;
 				this.writer.buildMenu(proxy.Top, proxy.Chapters);
 			} catch (AuthorScriptException exception) {
@@ -248,7 +249,7 @@ namespace melvimex.DVDWriter {
 
 		public void setupLinks() {
 			try {
-				Debug.DebugAssert(this.writer != null);
+				Debug.Assert(this.writer != null);
 				this.writer.setupLinks();
 			} catch (AuthorScriptException exception) {
 				throw global::melvimex.DVDWriter.DvdWriter.convertException(exception);
@@ -260,7 +261,7 @@ namespace melvimex.DVDWriter {
 		/// </summary>
 		public void write(IDriveLock drive_lock) {
 			try {
-				Debug.DebugAssert(this.writer != null);
+				Debug.Assert(this.writer != null);
 				this.writer.write(((DriveLockProxy)drive_lock).Lock);
 			} catch (AuthorScriptException exception) {
 				throw global::melvimex.DVDWriter.DvdWriter.convertException(exception);
@@ -362,12 +363,6 @@ namespace melvimex.DVDWriter {
 				System.IO.File.Delete(file);
 			}
 			this.files.Clear();
-		}
-	}
-
-	internal static class Debug {
-		internal static void DebugAssert(bool condition) {
-			System.Diagnostics.Debug.Assert(condition);
 		}
 	}
 
