@@ -8,18 +8,17 @@ namespace melvimex.DVDWriter {
     public class DVDWriterException : Exception { 
         public DVDWriterException(string msg) : base(msg) { 
         }
-        private bool aek;
+        private bool isCancelled;
         public bool IsCancelled {
             // Marshalled as a one-byte boolean so the property keeps a single-byte bool across the
             // managed/native boundary.
             [return: MarshalAs(UnmanagedType.U1)]
             get { 
-                var r = aek;
-                return r;
+                return isCancelled;
             }
             [param: MarshalAs(UnmanagedType.U1)]
             set { 
-                aek = value;
+                isCancelled = value;
             }
         }
     }
@@ -31,19 +30,8 @@ namespace melvimex.DVDWriter {
         /// </summary>
         public unsafe AuthorScriptException(int error, global::AS_Project* project)
             : base(Module1.se(error, project)) { 
-            byte c, e;
-            if (33 == error) { 
-                e = 1;
-            } else { 
-                e = 0;
-            }
-            IsCancelled = e != 0;
-            if (25 == error) { 
-                c = 1;
-            } else { 
-                c = 0;
-            }
-            IsCapacityError = c != 0;
+            IsCancelled = 33 == error;
+            IsCapacityError = 25 == error;
         }
         /// <summary>
         /// Same code mapping as the project overload, with the message built from the device
@@ -51,40 +39,18 @@ namespace melvimex.DVDWriter {
         /// </summary>
         public unsafe AuthorScriptException(int error, global::AS_Device* device)
             : base(Module1.se(error, device)) {
-            byte c, e;
-            if (33 == error) { 
-                e = 1;
-            } else { 
-                e = 0;
-            }
-            IsCancelled = e != 0;
-            if (25 == error) { 
-                c = 1;
-            } else { 
-                c = 0;
-            }
-            IsCapacityError = c != 0;
+            IsCancelled = 33 == error;
+            IsCapacityError = 25 == error;
         }
         /// <summary>
         /// Same code mapping, for errors with no project or device to describe.
         /// </summary>
         public AuthorScriptException(int error) :
             base(Module1.se(error)) {
-            byte c, e;
-            if (33 == error) {
-                e = 1;
-            } else {
-                e = 0;
-            }
-            IsCancelled = e != 0;
-            if (25 == error) {
-                c = 1;
-            } else {
-                c = 0;
-            }
-            IsCapacityError = c != 0;
+            IsCancelled = 33 == error;
+            IsCapacityError = 25 == error;
         }
-        private bool ael;
+        private bool isHardwareError;
         /// <summary>
         /// Never set by any constructor here, so it stays false unless assigned elsewhere in the
         /// assembly.
@@ -92,24 +58,22 @@ namespace melvimex.DVDWriter {
         internal bool IsHardwareError { 
             [return: MarshalAs(UnmanagedType.U1)]
             get { 
-                var r = ael;
-                return r;
+                return isHardwareError;
             }
             [param: MarshalAs(UnmanagedType.U1)]
             set { 
-                ael = value;
+                isHardwareError = value;
             }
         }
-        private bool aem;
+        private bool isCapacityError;
         internal bool IsCapacityError { 
             [return: MarshalAs(UnmanagedType.U1)]
             get { 
-                var r = aem;
-                return r;
+                return isCapacityError;
             }
             [param: MarshalAs(UnmanagedType.U1)]
             set { 
-                aem = value;
+                isCapacityError = value;
             }
         }
     }
