@@ -75,7 +75,6 @@ namespace melvimex.DVDWriter {
 
 		public string VolumeLabel {
 			get {
-				string volumeLabel = this.volumeLabel;
 				return volumeLabel;
 			}
 			set {
@@ -86,7 +85,6 @@ namespace melvimex.DVDWriter {
 		public bool Eject {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				bool eject = this.eject;
 				return eject;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
@@ -98,7 +96,6 @@ namespace melvimex.DVDWriter {
 		public bool SkipMenuOnFirstPlay {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				bool skipMenuOnFirstPlay = this.skipMenuOnFirstPlay;
 				return skipMenuOnFirstPlay;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
@@ -109,7 +106,6 @@ namespace melvimex.DVDWriter {
 
 		public melvimex.DiscCreator.RepeatMode RepeatMode {
 			get {
-				melvimex.DiscCreator.RepeatMode repeatMode = this.repeatMode;
 				return repeatMode;
 			}
 			set {
@@ -139,7 +135,6 @@ namespace melvimex.DVDWriter {
 
 		public Func<bool> IsCancelled {
 			get {
-				Func<bool> isCancelled = this.isCancelled;
 				return isCancelled;
 			}
 			set {
@@ -150,7 +145,6 @@ namespace melvimex.DVDWriter {
 		public bool IsNtsc {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				bool isNtsc = this.isNtsc;
 				return isNtsc;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]

@@ -136,7 +136,6 @@ namespace melvimex.DVDWriter
 		/// </summary>
 		public System.Func<bool> IsCancelled {
 			get {
-				System.Func<bool> isCancelled = this.isCancelled;
 				return isCancelled;
 			}
 			set {
@@ -147,7 +146,6 @@ namespace melvimex.DVDWriter
 		public bool Eject {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				bool eject = this.eject;
 				return eject;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
@@ -159,7 +157,6 @@ namespace melvimex.DVDWriter
 		public bool SkipMenuOnFirstPlay {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				bool skipMenuOnFirstPlay = this.skipMenuOnFirstPlay;
 				return skipMenuOnFirstPlay;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
@@ -170,7 +167,6 @@ namespace melvimex.DVDWriter
 
 		public RepeatMode RepeatMode {
 			get {
-				RepeatMode repeatMode = this.repeatMode;
 				return repeatMode;
 			}
 			set {
@@ -180,7 +176,6 @@ namespace melvimex.DVDWriter
 
 		public string VolumeLabel {
 			get {
-				string volumeLabel = this.volumeLabel;
 				return volumeLabel;
 			}
 			set {
@@ -340,7 +335,6 @@ namespace melvimex.DVDWriter
 
 			public System.Drawing.Rectangle Bounds {
 				get {
-					System.Drawing.Rectangle bounds = this.bounds;
 					return bounds;
 				}
 				set {
@@ -350,7 +344,6 @@ namespace melvimex.DVDWriter
 
 			public int OverlayColorIndex {
 				get {
-					int overlayColorIndex = this.overlayColorIndex;
 					return overlayColorIndex;
 				}
 				set {
@@ -401,7 +394,6 @@ namespace melvimex.DVDWriter
 
 			public string ImageFile {
 				get {
-					string imageFile = this.imageFile;
 					return imageFile;
 				}
 				set {
@@ -411,7 +403,6 @@ namespace melvimex.DVDWriter
 
 			public Overlay.ColorSet[] Colors {
 				get {
-					Overlay.ColorSet[] colors = this.colors;
 					return colors;
 				}
 				set {
@@ -432,7 +423,6 @@ namespace melvimex.DVDWriter
 
 				public System.Drawing.Color Color1 {
 					get {
-						System.Drawing.Color color1 = this.color1;
 						return color1;
 					}
 					set {
@@ -442,7 +432,6 @@ namespace melvimex.DVDWriter
 
 				public System.Drawing.Color Color2 {
 					get {
-						System.Drawing.Color color2 = this.color2;
 						return color2;
 					}
 					set {
@@ -452,7 +441,6 @@ namespace melvimex.DVDWriter
 
 				public System.Drawing.Color Color3 {
 					get {
-						System.Drawing.Color color3 = this.color3;
 						return color3;
 					}
 					set {
@@ -479,7 +467,6 @@ namespace melvimex.DVDWriter
 
 			public string BackgroundMovie {
 				get {
-					string backgroundMovie = this.backgroundMovie;
 					return backgroundMovie;
 				}
 				set {
@@ -489,7 +476,6 @@ namespace melvimex.DVDWriter
 
 			public Overlay Overlay {
 				get {
-					Overlay overlay = this.overlay;
 					return overlay;
 				}
 				set {
@@ -499,7 +485,6 @@ namespace melvimex.DVDWriter
 
 			public Button PlayButton {
 				get {
-					Button playButton = this.playButton;
 					return playButton;
 				}
 				set {
@@ -509,7 +494,6 @@ namespace melvimex.DVDWriter
 
 			public Button ChapterButton {
 				get {
-					Button chapterButton = this.chapterButton;
 					return chapterButton;
 				}
 				set {
@@ -544,7 +528,6 @@ namespace melvimex.DVDWriter
 
 			public string BackgroundMovie {
 				get {
-					string backgroundMovie = this.backgroundMovie;
 					return backgroundMovie;
 				}
 				set {
@@ -554,7 +537,6 @@ namespace melvimex.DVDWriter
 
 			public Overlay Overlay {
 				get {
-					Overlay overlay = this.overlay;
 					return overlay;
 				}
 				set {
@@ -564,7 +546,6 @@ namespace melvimex.DVDWriter
 
 			public System.Collections.Generic.List<ChapterButton> ChapterButtons {
 				get {
-					System.Collections.Generic.List<ChapterButton> chapterButtons = this.chapterButtons;
 					return chapterButtons;
 				}
 				set {
@@ -574,7 +555,6 @@ namespace melvimex.DVDWriter
 
 			public Button TopButton {
 				get {
-					Button topButton = this.topButton;
 					return topButton;
 				}
 				set {
@@ -584,7 +564,6 @@ namespace melvimex.DVDWriter
 
 			public Button PrevButton {
 				get {
-					Button prevButton = this.prevButton;
 					return prevButton;
 				}
 				set {
@@ -594,7 +573,6 @@ namespace melvimex.DVDWriter
 
 			public Button NextButton {
 				get {
-					Button nextButton = this.nextButton;
 					return nextButton;
 				}
 				set {
@@ -604,7 +582,6 @@ namespace melvimex.DVDWriter
 
 			public System.Nullable<Button> FirstButton {
 				get {
-					System.Nullable<Button> firstButton = this.firstButton;
 					return firstButton;
 				}
 				set {
