@@ -284,24 +284,24 @@ namespace melvimex.DVDWriter {
 		/// </summary>
 		private void scaleOverlay(Writer.Overlay overlay) {
 			if (overlay != null) {
-				string str = this.tempFiles.register_("scaled_overlay.png");
-				int num;
+				string scaledFile = this.tempFiles.register("scaled_overlay.png");
+				int height;
 				using (Bitmap overlayImg = new Bitmap(overlay.ImageFile))
 				{
 					if (this.IsNtsc)
 					{
-						num = 480;
+						height = 480;
 					}
 					else
 					{
-						num = 576;
+						height = 576;
 					}
-					using (Bitmap scaled = new Bitmap(overlayImg, 720, num))
+					using (Bitmap scaled = new Bitmap(overlayImg, 720, height))
 					{
-						scaled.Save(str);
+						scaled.Save(scaledFile);
 						// The path is switched only after Save succeeds, so a failed save keeps
 						// the original image path.
-						overlay.ImageFile = str;
+						overlay.ImageFile = scaledFile;
 					}
 				}
 			}
@@ -346,7 +346,7 @@ namespace melvimex.DVDWriter {
 
 		private readonly List<string> files = new List<string>();
 
-		internal string register_(string name) {
+		internal string register(string name) {
 			string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + "_" + name);
 			this.files.Add(file);
 			return file;

@@ -216,17 +216,17 @@ namespace melvimex.DVDWriter
 		/// The delegate is copied to a local first. A handler removed between the null check and
 		/// the call then cannot cause a null invocation.
 		/// </summary>
-		protected void raise_Progress(double value0) {
+		protected void raise_Progress(double value) {
 			System.Action<double> progress = this.Progress;
 			if (progress != null) {
-				progress(value0);
+				progress(value);
 			}
 		}
 
-		protected void raise_Message(string value0) {
+		protected void raise_Message(string value) {
 			System.Action<string> message = this.Message;
 			if (message != null) {
-				message(value0);
+				message(value);
 			}
 		}
 
