@@ -25,11 +25,11 @@ namespace melvimex.DVDWriter {
     public class AuthorScriptException : DVDWriterException { 
         /// <summary>
         /// Error code 33 marks the failure as a cancellation and 25 as a capacity failure; any
-        /// other code leaves both flags false. The message text comes from Module1.se for the code
+        /// other code leaves both flags false. The message text comes from AuthorScript.errorMessage for the code
         /// and project.
         /// </summary>
         public unsafe AuthorScriptException(int error, global::AS_Project* project)
-            : base(Module1.se(error, project)) { 
+            : base(AuthorScript.errorMessage(error, project)) { 
             IsCancelled = 33 == error;
             IsCapacityError = 25 == error;
         }
@@ -38,7 +38,7 @@ namespace melvimex.DVDWriter {
         /// instead.
         /// </summary>
         public unsafe AuthorScriptException(int error, global::AS_Device* device)
-            : base(Module1.se(error, device)) {
+            : base(AuthorScript.errorMessage(error, device)) {
             IsCancelled = 33 == error;
             IsCapacityError = 25 == error;
         }
@@ -46,7 +46,7 @@ namespace melvimex.DVDWriter {
         /// Same code mapping, for errors with no project or device to describe.
         /// </summary>
         public AuthorScriptException(int error) :
-            base(Module1.se(error)) {
+            base(AuthorScript.errorMessage(error)) {
             IsCancelled = 33 == error;
             IsCapacityError = 25 == error;
         }

@@ -8,7 +8,7 @@ namespace melvimex.DVDWriter {
 		public ulong? MediaCapacity {
 			get {
 				ulong capacity;
-				return Module1.AS_GetMediaCapacity(name, out capacity) == 0 ? capacity : (ulong?)null;
+				return AuthorScript.AS_GetMediaCapacity(name, out capacity) == 0 ? capacity : (ulong?)null;
 			}
 		}
 		public override string ToString() {

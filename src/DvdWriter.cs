@@ -46,7 +46,7 @@ namespace melvimex.DVDWriter {
 		/// Closes the device; bit 1 of flags also frees the memory holding it.
 		/// </summary>
 		internal static unsafe void deleteDevice(Device* device, uint flags) {
-			Module1.AS_CloseDevice(device->handle);
+			AuthorScript.AS_CloseDevice(device->handle);
 			if ((flags & 1u) != 0) {
 				Marshal.FreeHGlobal((IntPtr)device);
 			}
@@ -56,7 +56,7 @@ namespace melvimex.DVDWriter {
 		/// Deletes the project and lets its Writer go; bit 1 of flags also frees the memory holding them.
 		/// </summary>
 		internal static unsafe void deleteResource(WriterResource* resource, uint flags) {
-			Module1.AS_DeleteProject(resource->project);
+			AuthorScript.AS_DeleteProject(resource->project);
 			GCHandle.FromIntPtr(resource->writer).Free();
 			if ((flags & 1u) != 0) {
 				Marshal.FreeHGlobal((IntPtr)resource);

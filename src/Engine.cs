@@ -2,13 +2,13 @@ using System.Collections.Generic;
 namespace melvimex.DVDWriter { 
     public static class Engine { 
         public static void initialize(string lang_code) {
-            int error = Module1.AS_Init(lang_code);
+            int error = AuthorScript.AS_Init(lang_code);
             if (error != 0) {
                 throw new AuthorScriptException(error);
             }
         }
         public static void uninitialize() { 
-            Module1.AS_Quit();
+            AuthorScript.AS_Quit();
         }
     }
 
@@ -18,11 +18,11 @@ namespace melvimex.DVDWriter {
     public static class Drives {
         public static List<Drive> get() {
             List<Drive> list = new List<Drive>();
-            int count = Module1.AS_GetDriveCount();
+            int count = AuthorScript.AS_GetDriveCount();
             for (int i = 0; i < count; i++) {
                 var name = new System.Text.StringBuilder(256);
                 var product = new System.Text.StringBuilder(256);
-                int error = Module1.AS_GetDriveInfo(i, name, product, name.Capacity);
+                int error = AuthorScript.AS_GetDriveInfo(i, name, product, name.Capacity);
                 if (error != 0) {
                     throw new AuthorScriptException(error);
                 }

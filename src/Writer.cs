@@ -31,24 +31,24 @@ namespace melvimex.DVDWriter
 		/// </summary>
 		internal unsafe DriveLock(Drive drive) {
 			AS_Device* handle;
-			int error = Module1.AS_OpenDevice(drive.name, &handle);
+			int error = AuthorScript.AS_OpenDevice(drive.name, &handle);
 			if (error != 0) {
-				throw new DeviceError(Module1.se(error));
+				throw new DeviceError(AuthorScript.errorMessage(error));
 			}
 			this.device = (Device*)Marshal.AllocHGlobal(sizeof(Device));
 			this.device->handle = handle;
-			Module1.MediaState state;
-			error = Module1.AS_GetMediaState(handle, out state);
+			AuthorScript.MediaState state;
+			error = AuthorScript.AS_GetMediaState(handle, out state);
 			DeviceError fault = null;
 			if (error != 0) {
-				fault = new DeviceError(Module1.se(error, handle));
-			} else if (state == Module1.MediaState.TrayOpen) {
+				fault = new DeviceError(AuthorScript.errorMessage(error, handle));
+			} else if (state == AuthorScript.MediaState.TrayOpen) {
 				fault = new TrayOpen();
-			} else if (state == Module1.MediaState.NotPresent) {
+			} else if (state == AuthorScript.MediaState.NotPresent) {
 				fault = new MediaNotPresent();
-			} else if (state == Module1.MediaState.WriteProtected) {
+			} else if (state == AuthorScript.MediaState.WriteProtected) {
 				fault = new MediaWriteProtected();
-			} else if (state == Module1.MediaState.Incompatible) {
+			} else if (state == AuthorScript.MediaState.Incompatible) {
 				fault = new MediaIncompatible();
 			}
 			if (fault != null) {
@@ -116,15 +116,15 @@ namespace melvimex.DVDWriter
 
 		private System.Func<bool> isCancelled;
 
-		private static readonly Module1.AS_ProgressCallback progressCallback = onEngineProgress;
+		private static readonly AuthorScript.AS_ProgressCallback progressCallback = onEngineProgress;
 
-		private static readonly Module1.AS_MessageCallback messageCallback = onEngineMessage;
+		private static readonly AuthorScript.AS_MessageCallback messageCallback = onEngineMessage;
 
 		public unsafe Writer(VideoType videoType) {
 			this.resource = (WriterResource*)Marshal.AllocHGlobal(sizeof(WriterResource));
 			this.resource->project = null;
 			this.resource->writer = GCHandle.ToIntPtr(GCHandle.Alloc(this));
-			int error = Module1.AS_CreateProject(videoType, progressCallback, messageCallback, this.resource->writer, &this.resource->project);
+			int error = AuthorScript.AS_CreateProject(videoType, progressCallback, messageCallback, this.resource->writer, &this.resource->project);
 			if (error != 0) {
 				this.releaseResource();
 				throw new AuthorScriptException(error);
@@ -266,7 +266,7 @@ namespace melvimex.DVDWriter
 		public unsafe bool addMovie(System.Collections.Generic.IEnumerable<string> streams) {
 			string[] files = System.Linq.Enumerable.ToArray(streams);
 			int accepted;
-			this.check(Module1.AS_AddTitle(this.resource->project, files, files.Length, out accepted));
+			this.check(AuthorScript.AS_AddTitle(this.resource->project, files, files.Length, out accepted));
 			return accepted != 0;
 		}
 
@@ -306,21 +306,21 @@ namespace melvimex.DVDWriter
 					colors.Add((uint)colorSet.Color3.ToArgb());
 				}
 			}
-			this.check(Module1.AS_AddMenu(this.resource->project, backgroundMovie, imageFile, colors.ToArray(), colors.Count));
+			this.check(AuthorScript.AS_AddMenu(this.resource->project, backgroundMovie, imageFile, colors.ToArray(), colors.Count));
 		}
 
 		private unsafe void addButton(int menu, Button button, bool targetIsMenu, int target) {
 			System.Drawing.Rectangle bounds = button.Bounds;
-			this.check(Module1.AS_AddButton(this.resource->project, menu, bounds.X, bounds.Y, bounds.Width, bounds.Height,
+			this.check(AuthorScript.AS_AddButton(this.resource->project, menu, bounds.X, bounds.Y, bounds.Width, bounds.Height,
 				button.OverlayColorIndex, targetIsMenu, target));
 		}
 
 		public unsafe void setupLinks() {
-			this.check(Module1.AS_SetLinks(this.resource->project, this.SkipMenuOnFirstPlay, this.RepeatMode));
+			this.check(AuthorScript.AS_SetLinks(this.resource->project, this.SkipMenuOnFirstPlay, this.RepeatMode));
 		}
 
 		public unsafe void write(DriveLock driveLock) {
-			this.check(Module1.AS_Write(this.resource->project, driveLock.getDevice()->handle, this.VolumeLabel, this.Eject));
+			this.check(AuthorScript.AS_Write(this.resource->project, driveLock.getDevice()->handle, this.VolumeLabel, this.Eject));
 		}
 
 		/// <summary>

@@ -18,7 +18,7 @@ namespace melvimex.DVDWriter {
 	/// <summary>
 	/// The native authoring engine (libAuthorScript) as this assembly calls it.
 	/// </summary>
-	internal static unsafe class Module1 {
+	internal static unsafe class AuthorScript {
 
 		private const string engine = "AuthorScript";
 
@@ -60,15 +60,15 @@ namespace melvimex.DVDWriter {
 		/// <summary>
 		/// The engine's message text for the code, followed by the project's detail where it has one.
 		/// </summary>
-		internal static string se(int error, AS_Project* project) {
-			return withDetail(se(error), AS_GetProjectDetail(project));
+		internal static string errorMessage(int error, AS_Project* project) {
+			return withDetail(errorMessage(error), AS_GetProjectDetail(project));
 		}
 
-		internal static string se(int error, AS_Device* device) {
-			return withDetail(se(error), AS_GetDeviceDetail(device));
+		internal static string errorMessage(int error, AS_Device* device) {
+			return withDetail(errorMessage(error), AS_GetDeviceDetail(device));
 		}
 
-		internal static string se(int error) {
+		internal static string errorMessage(int error) {
 			return Marshal.PtrToStringAnsi(AS_GetErrorText(error));
 		}
 
