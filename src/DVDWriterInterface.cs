@@ -18,8 +18,7 @@ namespace melvimex.DVDWriter {
 
 		internal DriveLock Lock {
 			get {
-				DriveLock lock_ = this.@lock;
-				return lock_;
+				return this.@lock;
 			}
 		}
 
